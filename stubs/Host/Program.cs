@@ -32,14 +32,12 @@ namespace Host
         }
 
         /// <summary>The game's part: a ZNetScene added to an inactive object, filled, then activated so its Awake runs.</summary>
-        public static ZNetScene AwakeScene(List<GameObject> prefabs)
+        public static void AwakeScene(List<GameObject> prefabs)
         {
             var go = new GameObject("_NetScene");
             go.SetActive(false);
-            ZNetScene scene = go.AddComponent<ZNetScene>();
-            scene.m_prefabs.AddRange(prefabs);
+            go.AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs);
             go.SetActive(true);
-            return scene;
         }
 
         public static List<GameObject> StockPrefabs()
